@@ -1,0 +1,53 @@
+using GaltaNorGateway.Domain.Wcf;
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace DrabeMex.Domain.GatewayWorker
+{
+    /// <summary>
+    /// Owns the external gateway executable, started with the instance id as its argument.
+    /// </summary>
+    public class GatewayProcess : IDisposable
+    {
+        private readonly Process _workerProcess = new Process();
+        private Action _dispose =()=> { };
+
+        public GatewayProcess(
+            Guid instanceId,
+            AddressService addressService)
+        {
+            _workerProcess.StartInfo.Arguments = addressService.InstanceIdAsString(instanceId);
+            _workerProcess.StartInfo.UseShellExecute = false;
+            // The executable is looked up next to the current process's main module.
+            _workerProcess.StartInfo.WorkingDirectory = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+            _workerProcess.StartInfo.FileName = "ZalraVoGateway.exe";
+        }
+
+        public void Dispose()
+        {
+            _dispose();
+        }
+
+        public void Start()
+        {
+            _workerProcess.Start();
+
+            // Kill is only installed after Start, so disposing an unstarted process does nothing.
+            _dispose = () =>
+                {
+                    var process = _workerProcess;
+                    if (process == null)
+                    {
+                        return;
+                    }
+
+                    if (!_workerProcess.HasExited)
+                    { try {_workerProcess.Kill(); }
+                        catch (Exception ) { }
+                    }
+                    process?.Dispose();
+                };
+        }
+    }
+}
