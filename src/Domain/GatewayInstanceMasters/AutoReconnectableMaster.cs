@@ -189,7 +189,7 @@ namespace DrabeMex.Domain.GatewayInstanceMasters
                                             // Polls every 100 ms so a restart request is noticed
                                             // while the queue is empty; cancellation raises an
                                             // exception that leaves the worker loop.
-                                            while (!_jobs.TryTake(out job, timeout: 100, cancellationToken: cancel.Token))
+                                            while (!_jobs.TryTake(out job, millisecondsTimeout: 100, cancellationToken: cancel.Token))
                                             {
                                                 if (_restartRequested)
                                                     throw new ApplicationException("restart requested");

@@ -68,6 +68,16 @@ namespace DrabeMex.Domain.GatewayWorker
 
             _getRemoteMessegingClient = () => remoteMessegingClient;
         }
+
+        /// <summary>
+        /// Releases in the reverse order of Start: client, process, then host.
+        /// </summary>
+        public void Dispose()
+        {
+            _gatewayWorkerSideServicesClient.Dispose();
+            _gatewayProcess.Dispose();
+            _masterSideServicesHost.Dispose();
+        }
     }
 
     /// <summary>
