@@ -19,9 +19,9 @@ namespace DrabeMex.Domain.GatewayWorker
         {
             _workerProcess.StartInfo.Arguments = addressService.InstanceIdAsString(instanceId);
             _workerProcess.StartInfo.UseShellExecute = false;
-            // The executable is looked up next to the current process's main module.
-            _workerProcess.StartInfo.WorkingDirectory = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
-            _workerProcess.StartInfo.FileName = "ZalraVoGateway.exe";
+            // The executable is looked up by its full path in the application's base directory.
+            _workerProcess.StartInfo.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            _workerProcess.StartInfo.FileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ZalraVoGateway.exe");
         }
 
         public void Dispose()
