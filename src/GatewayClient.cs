@@ -2,7 +2,6 @@ using GaltaNorGateway.Domain.Wcf.InvocationData;
 using DrabeMex.Domain;
 using DrabeMex.Domain.GatewayInstanceMasters;
 using System;
-using System.Threading;
 
 namespace DrabeMex
 {
@@ -12,7 +11,6 @@ namespace DrabeMex
     /// </summary>
     public class GatewayClient : IMessagingClient
     {
-        private readonly CancellationTokenSource _cancellationTokenSource = new CancellationTokenSource();
         private IMessagingClient _gatewayInstanceMaster;
         private readonly IGatewayMasterFactory _gatewayInstanceFactory;
 
@@ -41,9 +39,8 @@ namespace DrabeMex
 
         public void Stop()
         {
-            // Cancels only the local token source; the master built by the factory reads its token
-            // from ClientSettings, not from this source.
-            _cancellationTokenSource.Cancel();
+            // Disposing the running master ends its loop and its worker process.
+            _gatewayInstanceMaster?.Dispose();
         }
 
         public void Publish(PublishData data)
@@ -61,7 +58,6 @@ namespace DrabeMex
         public void Dispose()
         {
             _gatewayInstanceMaster?.Dispose();
-            _cancellationTokenSource?.Dispose();
         }
 
         private void StartGatewayInstanceMaster(IMessagingClient gatewayMaster, Action<IMessagingClient> start)
