@@ -6,6 +6,7 @@ using GaltaNorGateway.Domain.Wcf.InvocationData;
 using System;
 using System.ServiceModel;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace DrabeMex.Tests
@@ -61,6 +62,32 @@ namespace DrabeMex.Tests
             Publish("y");
 
             Assert.Equal(new[] { "1 start", "1 publish x", "1 publish y" }, _connections.Calls);
+        }
+
+        [Fact]
+        public async Task A_job_that_a_restart_abandoned_but_that_then_finished_is_not_run_again()
+        {
+            var publishing = new ManualResetEventSlim();
+            var reconnected = new ManualResetEventSlim();
+            _connections.Failure = (connection, call) =>
+            {
+                if (connection == 2 && call == "start")
+                    reconnected.Set();
+                if (connection == 1 && call == "publish x")
+                {
+                    publishing.Set();
+                    reconnected.Wait();
+                }
+                return null;
+            };
+
+            var publish = Task.Run(() => Publish("x"));
+            publishing.Wait();
+            _master.Restart();
+            await publish;
+            Publish("y");
+
+            Assert.Equal(new[] { "1 start", "1 publish x", "2 start", "2 publish y" }, _connections.Calls);
         }
 
         private void Subscribe(string address) => _master.Subscribe(new SubscribeData(address, TimeSpan.MaxValue));

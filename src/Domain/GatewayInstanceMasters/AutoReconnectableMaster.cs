@@ -34,6 +34,10 @@ namespace DrabeMex.Domain.GatewayInstanceMasters
         /// </summary>
         private MessagingJob _nextJob;
         private Task _gatewayWorker;
+        /// <summary>
+        /// The task running the last job; a restart may leave it running on the old connection.
+        /// </summary>
+        private Task _gatewayAction = Task.CompletedTask;
         private readonly CancellationToken _externalCancellationToken;
         private readonly Func<Owned<IGatewayWorker>> _gatewayWorkerFactory;
         private readonly Func<Owned<IHeartbeatFromMaster>> _workerHearbeatFactory;
@@ -169,6 +173,11 @@ namespace DrabeMex.Domain.GatewayInstanceMasters
                                 heartbeat.Start();
                                 Trace.TraceInformation("StartWithAutoReconnecting - hearbeat - done");
 
+                                // A job left running by a restart ends with its disposed connection;
+                                // it is run again only if it did not finish there, and a
+                                // subscription it finished is replayed below.
+                                Task.WaitAny(_gatewayAction);
+
                                 Trace.TraceInformation("StartWithAutoReconnecting - restoring");
                                 // Replays recorded subscriptions on the new connection before
                                 // taking any queued job.
@@ -216,10 +225,11 @@ namespace DrabeMex.Domain.GatewayInstanceMasters
 
                                     // Runs the job on its own task so the wait below can check for
                                     // a restart every 100 ms.
-                                    var gatewayAction = Task.Factory.StartNew(() =>  
+                                    var gatewayAction = _gatewayAction = Task.Factory.StartNew(() =>  
                                     {
                                         Trace.TraceInformation("StartWithAutoReconnecting - PeformingJob");
                                         _nextJob.PerformJob(gateway.MessegingClient);
+                                        _nextJob = null;
                                         Trace.TraceInformation("StartWithAutoReconnecting - job done");
                                     });
 
@@ -230,8 +240,9 @@ namespace DrabeMex.Domain.GatewayInstanceMasters
                                             throw new ApplicationException("restart required");
                                     }
                                     Trace.TraceInformation("StartWithAutoReconnecting - job done");
-                                    // Cleared only after success; any exception above leaves the
-                                    // job to be retried on the next connection.
+                                    // Cleared only after the job ran, here or in its task; any
+                                    // exception above leaves the job to be retried on the next
+                                    // connection.
                                     _nextJob = null;
                                 }
                             }
