@@ -43,21 +43,21 @@ namespace DrabeMex.Domain.GatewayWorker
 
         public void Start()
         {
-            // Host opens before the process starts so the worker can reach it immediately.
-            _masterSideServicesHost.Value.Start();
-            _gatewayProcess.Value.Start();
-
-            _gatewayWorkerSideServicesClient.Value.Start();
-
             var tcs = new TaskCompletionSource<bool>();
 
-            // Handler is attached after the process starts; a ready notification arriving earlier
-            // would be missed.
+            // Handler is attached before the process starts, so a worker that is ready at once is
+            // not missed.
             _masterSideServicesHost.Value.OnWorkerReady += () =>
             {
                 // SetResult throws if ready is reported twice.
                 tcs.SetResult(true);
             };
+
+            // Host opens before the process starts so the worker can reach it immediately.
+            _masterSideServicesHost.Value.Start();
+            _gatewayProcess.Value.Start();
+
+            _gatewayWorkerSideServicesClient.Value.Start();
 
             // Wait result is ignored, so after the five minute timeout the client is built anyway.
             tcs.Task.Wait(new TimeSpan(0, 5, 0));
