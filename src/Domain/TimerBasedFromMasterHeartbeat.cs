@@ -83,9 +83,9 @@ namespace DrabeMex.Domain
             {
                 _master.Subscribe(new SubscribeData(_heartbeatAddress, TimeSpan.MaxValue));
                 // Starts sending immediately; the first callback then switches the timer to 3
-                // second one-shots.
-                _sendTimer.Change(0, 1000);
-                _killTimer.Change(15000, 15000);
+                // second one-shots. The timers are null once disposed during the Subscribe.
+                _sendTimer?.Change(0, 1000);
+                _killTimer?.Change(15000, 15000);
             }).Start();
         }
 
