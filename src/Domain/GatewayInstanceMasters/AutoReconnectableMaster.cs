@@ -239,6 +239,9 @@ namespace DrabeMex.Domain.GatewayInstanceMasters
                                         if (!gatewayAction.Wait(100) && _restartRequested)
                                             throw new ApplicationException("restart required");
                                     }
+                                    // Throws the failure of a task that ended before the loop above
+                                    // waited on it.
+                                    gatewayAction.Wait();
                                     Trace.TraceInformation("StartWithAutoReconnecting - job done");
                                     // Cleared only after the job ran, here or in its task; any
                                     // exception above leaves the job to be retried on the next
