@@ -36,7 +36,6 @@ namespace DrabeMex.Domain.GatewayWorker
             // find this host.
             _serviceHost = new ServiceHost(service, addressService.BuildUriAddress(id));
             _serviceHost.AddServiceEndpoint(typeof(IGatewayMasterSideServices), binding, string.Empty);
-            _serviceHost.Description.Behaviors.Find<ServiceBehaviorAttribute>();
             // Single mode so WCF uses the one service instance whose events are already wired.
             _serviceHost.Description.Behaviors.Find<ServiceBehaviorAttribute>().InstanceContextMode = InstanceContextMode.Single;
         }
