@@ -36,17 +36,11 @@ namespace DrabeMex.Domain.GatewayWorker
             // Kill is only installed after Start, so disposing an unstarted process does nothing.
             _dispose = () =>
                 {
-                    var process = _workerProcess;
-                    if (process == null)
-                    {
-                        return;
-                    }
-
                     if (!_workerProcess.HasExited)
                     { try {_workerProcess.Kill(); }
                         catch (Exception ) { }
                     }
-                    process?.Dispose();
+                    _workerProcess.Dispose();
                 };
         }
     }
