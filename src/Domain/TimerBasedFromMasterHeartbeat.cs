@@ -71,7 +71,7 @@ namespace DrabeMex.Domain
                 }
                 finally
                 {
-                    _sendTimer?.Change(3000, -1);
+                    _sendTimer?.Change(3000, Timeout.Infinite);
                 }
             });
         }
