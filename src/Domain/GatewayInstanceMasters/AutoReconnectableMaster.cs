@@ -10,7 +10,6 @@ using DrabeMex.Domain.GatewayWorker;
 using DrabeMex.Domain.Heartbeats;
 using DrabeMex.Domain.Jobs;
 using DrabeMex.Jobs;
-using IMessagingClient = DrabeMex.Domain.IMessagingClient;
 
 namespace DrabeMex.Domain.GatewayInstanceMasters
 {
