@@ -10,9 +10,7 @@ namespace DrabeMex.ApplicationServices
         /// </summary>
         public IMessagingClient Build(ClientSettings settings)
         {
-            var rootBuilder = new ClientRootBuilder(settings);
-
-            return rootBuilder.Root;
+            return new ClientRootBuilder(settings).Root;
         }
     }
 }
