@@ -228,6 +228,9 @@ namespace DrabeMex.Domain.GatewayInstanceMasters
                                     {
                                         Trace.TraceInformation("StartWithAutoReconnecting - PeformingJob");
                                         _nextJob.PerformJob(gateway.MessegingClient);
+                                        // Cleared only after the job ran, even on a connection a
+                                        // restart abandoned; a communication error thrown above
+                                        // leaves the job to be retried on the next connection.
                                         _nextJob = null;
                                         Trace.TraceInformation("StartWithAutoReconnecting - job done");
                                     });
@@ -242,10 +245,6 @@ namespace DrabeMex.Domain.GatewayInstanceMasters
                                     // waited on it.
                                     gatewayAction.Wait();
                                     Trace.TraceInformation("StartWithAutoReconnecting - job done");
-                                    // Cleared only after the job ran, here or in its task; any
-                                    // exception above leaves the job to be retried on the next
-                                    // connection.
-                                    _nextJob = null;
                                 }
                             }
                         }
